@@ -121,6 +121,10 @@ namespace JalreNex.SmartCardAndMSR.Stubs
             while (Start < CardText.Length)
             {
                 int End = CardText.IndexOf('?', Start);
+                if (End < 0)
+                {
+                    break;
+                }
                 bool Alphanumeric = (CardText[Start] == '%');
                 int DataBits = Alphanumeric ? 6 : 4;
                 char Offset = Alphanumeric ? ' ' : '0';
