@@ -270,7 +270,14 @@ namespace JalreNex.SmartCardAndMSR.Stubs
                     Send(Class, Command, 0x00, Data);
                     break;
                 case 0x3003:
-                    Send(Class, Command, (byte)((_States[0x3010] == 0x01) ? 0x00 : 0x01), (_States[0x3010] == 0x01) ? Data : NoData);
+                    if (_States[0x3010] == 0x01)
+                    {
+                        Send(Class, Command, 0x00, Data);
+                    }
+                    else
+                    {
+                        Send(Class, Command, 0x01, NoData);
+                    }
                     break;
                 default:
                     if (_States.ContainsKey(Key) && (Data.Length == 1))
