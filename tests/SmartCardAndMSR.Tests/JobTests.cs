@@ -5,9 +5,9 @@ using JalreNex.SmartCardAndMSR.Stubs;
 using Xunit;
 using Status = JalreNex.SmartCardAndMSR.SmartCardAndMSR.Status;
 
-// One test at a time: a test class run beside these holds up the thread pool that raises the
-// port's DataReceived, and a wake-up answer that comes after the library's first 100 ms wait
-// races its retry on the port.
+// One test at a time: with another test class run beside these, the first wake-up answer was
+// seen to come after the library's first 100 ms wait, and a late answer races its retry on the
+// port.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JalreNex.SmartCardAndMSR.Tests
