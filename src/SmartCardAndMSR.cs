@@ -238,7 +238,7 @@ namespace JalreNex.SmartCardAndMSR
 
         /// <summary>
         /// Class and command of the packet being waited for. Only a received packet with the same
-        /// two bytes completes the wait and is dispatched.
+        /// two bytes completes the wait; beside it, only notifications are dispatched.
         /// </summary>
         private byte[] _arrSentCommandPacket = { 0x00, 0x00 };
         private byte[] _arrAnswerOrNotification = new byte[arrAnswerBufferSize];
@@ -270,27 +270,25 @@ namespace JalreNex.SmartCardAndMSR
 
                 if (_AnswerOrNotificationIndex == 4)
                 {
-                    // The following condition can only occur when a command is in progress and the emitter does not send back the answer
-                    // but instead sends back a notification
+                    // A notification can come while a command waits for its answer
                     // Example: an MSR has been swiped when a SmartCard command sent by the user is not answered -> this is possible since the emitter is busy
                     // with the MSR notification so not checking the answer immediately
-                    // When this case arises, the actual issue is the error code sent to Host that the emitter never answered any command.
+                    // A notification is dispatched whatever is expected, and the command keeps waiting for its own answer.
+                    _NotificationInProgress = false;
                     if ((_arrAnswerOrNotification[_PACKET_CLASS] == _CMD_CLASS_MSR) && ((_arrAnswerOrNotification[_PACKET_COMMAND] == _CMD_CLASS_MSR_Notification_MSRSPIDataReceived) ||
                                                                          (_arrAnswerOrNotification[_PACKET_COMMAND] == _CMD_CLASS_MSR_Notification_MSRDataReceived)
                                                                         )
                         )
                     {
-                        _arrSentCommandPacket[_PACKET_CLASS] = _CMD_CLASS_MSR;
-                        _arrSentCommandPacket[_PACKET_COMMAND] = _arrAnswerOrNotification[_PACKET_COMMAND];
+                        _NotificationInProgress = true;
                     }
 
-                    // The notification packet has the same class and command, let's force the expected packet to avoid dropping it
+                    // The HID notification has the class of the HID commands, but its own command
                     if ((_arrAnswerOrNotification[_PACKET_CLASS] == _CMD_CLASS_HID) && ((_arrAnswerOrNotification[_PACKET_COMMAND] == _CMD_HID_NOTIFICATION_DATA_RECEIVED)
                                                                         )
                         )
                     {
-                        _arrSentCommandPacket[_PACKET_CLASS] = _CMD_CLASS_HID;
-                        _arrSentCommandPacket[_PACKET_COMMAND] = _arrAnswerOrNotification[_PACKET_COMMAND];
+                        _NotificationInProgress = true;
                     }
                 }
 
@@ -301,11 +299,11 @@ namespace JalreNex.SmartCardAndMSR
                     _AnswerOrNotificationLength += (_arrAnswerOrNotification[_PACKET_DATA_LENGTH_MSB] * 0x0100) + _arrAnswerOrNotification[_PACKET_DATA_LENGTH_LSB];
                 }
 
-                // A packet whose length is reached but whose class or command differs is not
-                // dispatched. Its bytes stay, and the index keeps growing.
-                if ((_AnswerOrNotificationLength == _AnswerOrNotificationIndex) &&
-                    (_arrAnswerOrNotification[_PACKET_CLASS] == _arrSentCommandPacket[_PACKET_CLASS]) &&
-                    (_arrAnswerOrNotification[_PACKET_COMMAND] == _arrSentCommandPacket[_PACKET_COMMAND])
+                // A packet whose length is reached but whose class or command differs, and which is
+                // no notification, is not dispatched: it is dropped and the next byte starts a packet.
+                if ((_AnswerOrNotificationLength == _AnswerOrNotificationIndex) && (_NotificationInProgress ||
+                    ((_arrAnswerOrNotification[_PACKET_CLASS] == _arrSentCommandPacket[_PACKET_CLASS]) &&
+                    (_arrAnswerOrNotification[_PACKET_COMMAND] == _arrSentCommandPacket[_PACKET_COMMAND])))
                     )
                 {// All packet received - Force buffer clearing
 
@@ -656,9 +654,16 @@ namespace JalreNex.SmartCardAndMSR
                     }
 
                     // Resetting the index makes the next byte start a new packet. Setting the flag
-                    // releases the wait loop in SendCommand.
+                    // releases the wait loop in SendCommand, for an answer only.
                     _AnswerOrNotificationIndex = 0;
-                    _AnswerOrNotificationAvailable = 1;
+                    if (_NotificationInProgress == false)
+                    {
+                        _AnswerOrNotificationAvailable = 1;
+                    }
+                }
+                else if (_AnswerOrNotificationLength == _AnswerOrNotificationIndex)
+                {
+                    _AnswerOrNotificationIndex = 0;
                 }
             }
         }
@@ -1028,5 +1033,10 @@ namespace JalreNex.SmartCardAndMSR
         /// SendCommand before each write.
         /// </summary>
         int _AnswerOrNotificationAvailable = 0; // This flags is set whenever an answer to last command is available to be treated
+        /// <summary>
+        /// Set by the receive handler when the packet being assembled is an MSR or HID
+        /// notification, which is dispatched without ending the wait of a command.
+        /// </summary>
+        bool _NotificationInProgress = false;
     }
 }

@@ -34,6 +34,7 @@ namespace JalreNex.SmartCardAndMSR.Stubs
         private volatile byte[] _CardATR = null;
         private bool _CardPowered = false;
         private bool _Asleep = false;
+        private List<byte> _HeldNotifications = null;
 
         /// <summary>
         /// Reader power and line states by class and command; a set state is kept. The HID reader
@@ -74,6 +75,15 @@ namespace JalreNex.SmartCardAndMSR.Stubs
             get { return _PortName; }
         }
 
+        /// <summary>
+        /// Holds the notifications sent from now on and writes them just before the next answer,
+        /// the way a reader busy with a swipe answers a command after it.
+        /// </summary>
+        public void HoldNotificationsUntilNextAnswer()
+        {
+            _HeldNotifications = new List<byte>();
+        }
+
         public void InsertCard(byte[] ATR)
         {
             _CardATR = ATR;
@@ -90,7 +100,7 @@ namespace JalreNex.SmartCardAndMSR.Stubs
         /// </summary>
         public void Swipe(string CardText)
         {
-            Send(0x10, 0xFD, 0x00, EncodeSwipe(CardText));
+            Send(0x10, 0xFD, 0x00, EncodeSwipe(CardText), true);
         }
 
         /// <summary>
@@ -98,12 +108,12 @@ namespace JalreNex.SmartCardAndMSR.Stubs
         /// </summary>
         public void SwipeText(string Text)
         {
-            Send(0x10, 0xFE, 0x00, Encoding.ASCII.GetBytes(Text));
+            Send(0x10, 0xFE, 0x00, Encoding.ASCII.GetBytes(Text), true);
         }
 
         public void SendHIDData(byte[] HIDData)
         {
-            Send(0x30, 0xFE, 0x00, HIDData);
+            Send(0x30, 0xFE, 0x00, HIDData, true);
         }
 
         /// <summary>
@@ -294,8 +304,9 @@ namespace JalreNex.SmartCardAndMSR.Stubs
 
         /// <summary>
         /// Writes one frame: class, command, error code, data length (MSB, LSB), data, checksum.
+        /// While notifications are held, a notification is kept and an answer goes out after them.
         /// </summary>
-        private void Send(byte Class, byte Command, byte ErrorCode, byte[] Data)
+        private void Send(byte Class, byte Command, byte ErrorCode, byte[] Data, bool Notification = false)
         {
             byte[] Frame = new byte[Data.Length + 7];
 
@@ -311,6 +322,16 @@ namespace JalreNex.SmartCardAndMSR.Stubs
 
             lock (_Master)
             {
+                if (_HeldNotifications != null)
+                {
+                    _HeldNotifications.AddRange(Frame);
+                    if (Notification)
+                    {
+                        return;
+                    }
+                    Frame = _HeldNotifications.ToArray();
+                    _HeldNotifications = null;
+                }
                 _Master.Write(Frame, 0, Frame.Length);
             }
         }

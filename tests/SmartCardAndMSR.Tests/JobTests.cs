@@ -147,6 +147,15 @@ namespace JalreNex.SmartCardAndMSR.Tests
             StandIn.SendHIDData(new byte[] { 0x00, 0x7F, 0xFF });
             Assert.True(Received.Wait(5000));
             Assert.Equal(new byte[] { 0x00, 0x7F, 0xFF }, Payload);
+
+            // Sent while a HID command waits: raised, and the command still gets its own answer.
+            Received.Reset();
+            StandIn.HoldNotificationsUntilNextAnswer();
+            StandIn.SendHIDData(new byte[] { 0x42 });
+            Assert.Equal(Status.STATUS_SUCCESS, Accessory.HID_SendCommand(new byte[] { 0x01, 0x02 }));
+            Assert.Equal(new byte[] { 0x01, 0x02 }, Accessory.HID_CommandResponse);
+            Assert.True(Received.Wait(5000));
+            Assert.Equal(new byte[] { 0x42 }, Payload);
             Accessory.CFMS_Disconnect();
         }
 
@@ -154,20 +163,29 @@ namespace JalreNex.SmartCardAndMSR.Tests
         public void J10_SwipeRawStripeBits()
         {
             string Card = "%B4111111111111111^DOE/JANE^2812101?;4111111111111111=2812101?";
-            Assert.Equal(Card, SwipeAndWait(StandIn => StandIn.Swipe(Card)));
+            Assert.Equal(Card, SwipeAndWait((StandIn, Accessory) => StandIn.Swipe(Card)));
         }
 
         [Fact]
         public void J11_SwipeText()
         {
-            Assert.Equal("%B5500^ROE/RICHARD^2901?", SwipeAndWait(StandIn => StandIn.SwipeText("%B5500^ROE/RICHARD^2901?")));
+            Assert.Equal("%B5500^ROE/RICHARD^2901?", SwipeAndWait((StandIn, Accessory) => StandIn.SwipeText("%B5500^ROE/RICHARD^2901?")));
+
+            // Swiped while a command waits: raised, and the command still gets its own answer.
+            Assert.Equal("%B5500?", SwipeAndWait((StandIn, Accessory) =>
+            {
+                StandIn.HoldNotificationsUntilNextAnswer();
+                StandIn.SwipeText("%B5500?");
+                Assert.Equal(Status.STATUS_SUCCESS, Accessory.SC_SendALPARCommand(0x50, new byte[] { 0x01 }));
+                Assert.Equal(new byte[] { 0x50, 0x01 }, Accessory.SC_ALPARResponse);
+            }));
         }
 
         /// <summary>
         /// Swipes on a connected stand-in and returns the MSR_DataReceived text, trailing zero
         /// bytes trimmed.
         /// </summary>
-        private static string SwipeAndWait(Action<AccessoryStandIn> Swipe)
+        private static string SwipeAndWait(Action<AccessoryStandIn, SmartCardAndMSR> Swipe)
         {
             AccessoryStandIn StandIn = new AccessoryStandIn();
             SmartCardAndMSR Accessory = Connect(StandIn);
@@ -175,7 +193,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
             string Text = null;
             Accessory.MSR_DataReceived += (Sender, Data) => { Text = Data.MSR_Data; Received.Set(); };
 
-            Swipe(StandIn);
+            Swipe(StandIn, Accessory);
             Assert.True(Received.Wait(5000));
             Accessory.CFMS_Disconnect();
             return Text.TrimEnd('\0');
