@@ -193,7 +193,8 @@ namespace JalreNex.SmartCardAndMSR
                 _serialPort.StopBits = StopBits.One;
 
                 // The handler is attached before Open so that no byte arriving right after opening
-                // is missed.
+                // is missed, and once only, however often the port is connected.
+                _serialPort.DataReceived -= new SerialDataReceivedEventHandler(_serialPort_DataReceived);
                 _serialPort.DataReceived += new SerialDataReceivedEventHandler(_serialPort_DataReceived);
 
                 _serialPort.Open();
@@ -966,6 +967,7 @@ namespace JalreNex.SmartCardAndMSR
 
                     _timer.Change(-1, -1);
                     _timer.Dispose();
+                    autoEvent.Dispose();
 
                     // On timeout, late bytes are drained so they are not parsed as the start of
                     // the next answer.
