@@ -250,6 +250,9 @@ namespace JalreNex.SmartCardAndMSR
         /// </summary>
         private void _serialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            // Held while bytes are read and parsed, so that SendCommand never drains the port or
+            // resets the parse state at the same time.
+            lock (_serialPort)
             while (_serialPort.BytesToRead > 0)
             {
 
@@ -943,15 +946,18 @@ namespace JalreNex.SmartCardAndMSR
 
                     // Leftover input is dropped and the parse state reset before the write, so the
                     // answer is assembled from its first byte.
-                    while (_serialPort.BytesToRead > 0)
+                    lock (_serialPort)
                     {
-                        _serialPort.ReadByte();
-                    }
+                        while (_serialPort.BytesToRead > 0)
+                        {
+                            _serialPort.ReadByte();
+                        }
 
-                    _AnswerOrNotificationAvailable = 0;
-                    _AnswerOrNotificationLength = 0;
-                    _AnswerOrNotificationIndex = 0;
-                    _intCommandTimeOut = 0;
+                        _AnswerOrNotificationAvailable = 0;
+                        _AnswerOrNotificationLength = 0;
+                        _AnswerOrNotificationIndex = 0;
+                        _intCommandTimeOut = 0;
+                    }
 
                     _serialPort.Write(TmpCommandPacketToSend, 0, DataLength);
 
@@ -973,6 +979,7 @@ namespace JalreNex.SmartCardAndMSR
                     // the next answer.
                     if (_intCommandTimeOut == 1)
                     {
+                        lock (_serialPort)
                         while (_serialPort.BytesToRead > 0)
                         {
                             _serialPort.ReadByte();
