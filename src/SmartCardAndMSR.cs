@@ -361,6 +361,10 @@ namespace JalreNex.SmartCardAndMSR
                                         }
                                         _CommandStatus = Status.STATUS_SUCCESS;
                                     }
+                                    else
+                                    {
+                                        _CommandStatus = Status.STATUS_UNKNOW_ERROR;
+                                    }
                                     break;
                                 case _CMD_CLASS_PIC_GetVBat:
                                     if (_arrAnswerOrNotification[_PACKET_ERROR_CODE] == 0x00)
@@ -369,6 +373,10 @@ namespace JalreNex.SmartCardAndMSR
                                         // Two data bytes, MSB first. For example, 0x0F and 0xA0
                                         // give 4000.
                                         _CFMS_HostBatteryLevel = ((int)(_arrAnswerOrNotification[_PACKET_DATA_START + 0]) * 0x0100) + _arrAnswerOrNotification[_PACKET_DATA_START + 1];
+                                    }
+                                    else
+                                    {
+                                        _CommandStatus = Status.STATUS_UNKNOW_ERROR;
                                     }
                                     break;
                                 case _CMD_CLASS_PIC_GoToDeepSleep:

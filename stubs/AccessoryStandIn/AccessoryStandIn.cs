@@ -47,7 +47,8 @@ namespace JalreNex.SmartCardAndMSR.Stubs
         };
 
         /// <summary>
-        /// Opens a pseudo-terminal and starts serving the protocol on its master side.
+        /// Opens a pseudo-terminal and starts serving the protocol on its master side. With no
+        /// device info or a battery level below 0, the accessory answers that read with error 0x01.
         /// </summary>
         public AccessoryStandIn(string DeviceInfo = "1.0;STANDIN;000001", int BatteryLevel = 4000)
         {
@@ -245,10 +246,10 @@ namespace JalreNex.SmartCardAndMSR.Stubs
                     Send(Class, Command, 0x00, NoData);
                     break;
                 case 0x0111:
-                    Send(Class, Command, 0x00, Encoding.ASCII.GetBytes(_DeviceInfo));
+                    Send(Class, Command, (byte)((_DeviceInfo != null) ? 0x00 : 0x01), Encoding.ASCII.GetBytes(_DeviceInfo ?? ""));
                     break;
                 case 0x0110:
-                    Send(Class, Command, 0x00, new byte[] { (byte)(_BatteryLevel >> 8), (byte)_BatteryLevel });
+                    Send(Class, Command, (byte)((_BatteryLevel >= 0) ? 0x00 : 0x01), new byte[] { (byte)(_BatteryLevel >> 8), (byte)_BatteryLevel });
                     break;
                 case 0x01F0:
                     Send(Class, Command, 0x00, NoData);

@@ -43,6 +43,11 @@ namespace JalreNex.SmartCardAndMSR.Tests
             Assert.Equal(Status.STATUS_SUCCESS, Accessory.CFMS_GetDeviceInfo());
             Assert.Equal(new[] { "2.5", "MODEL-X", "?" }, new[] { Accessory.CFMS_FirmwareVersion, Accessory.CFMS_ModelNumber, Accessory.CFMS_SerialNumber });
             Accessory.CFMS_Disconnect();
+
+            SmartCardAndMSR Unread = Connect(new AccessoryStandIn(null));
+            Assert.Equal(Status.STATUS_UNKNOW_ERROR, Unread.CFMS_GetDeviceInfo());
+            Assert.Equal("?", Unread.CFMS_FirmwareVersion);
+            Unread.CFMS_Disconnect();
         }
 
         [Fact]
@@ -52,6 +57,11 @@ namespace JalreNex.SmartCardAndMSR.Tests
             Assert.Equal(Status.STATUS_SUCCESS, Accessory.CFMS_GetHostBatteryLevel());
             Assert.Equal(0x1234, Accessory.CFMS_HostBatteryLevel);
             Accessory.CFMS_Disconnect();
+
+            SmartCardAndMSR Unread = Connect(new AccessoryStandIn(BatteryLevel: -1));
+            Assert.Equal(Status.STATUS_UNKNOW_ERROR, Unread.CFMS_GetHostBatteryLevel());
+            Assert.Equal(0, Unread.CFMS_HostBatteryLevel);
+            Unread.CFMS_Disconnect();
         }
 
         [Fact]
