@@ -260,7 +260,7 @@ namespace JalreNex.SmartCardAndMSR
                 // bytes. The data length is added once it is known.
                 if (_AnswerOrNotificationIndex == 0)
                 {
-                    _AnswerOrNotificationLength = 4 + 3;
+                    _AnswerOrNotificationLength = _PACKET_DATA_START + 2;
                 }
 
                 if (_AnswerOrNotificationIndex >= arrAnswerBufferSize - 1)
@@ -298,7 +298,7 @@ namespace JalreNex.SmartCardAndMSR
 
                 // Both length bytes are in, so the total length is now known. For example, 0x01
                 // and 0x02 mean 258 data bytes and 265 bytes in all.
-                if (_AnswerOrNotificationIndex == 5)
+                if (_AnswerOrNotificationIndex == _PACKET_DATA_START)
                 {
                     _AnswerOrNotificationLength += (_arrAnswerOrNotification[_PACKET_DATA_LENGTH_MSB] * 0x0100) + _arrAnswerOrNotification[_PACKET_DATA_LENGTH_LSB];
                 }
@@ -599,9 +599,8 @@ namespace JalreNex.SmartCardAndMSR
                                     {
                                         if (HID_DataReceived != null)
                                         {
-                                            // Skip(5) is _PACKET_DATA_START. The event gets a new
-                                            // array holding only the payload.
-                                            HID_DataReceived(this, new HIDDataEventArgs((byte[])_arrAnswerOrNotification.Skip(5).Take((_arrAnswerOrNotification[_PACKET_DATA_LENGTH_MSB] * 0x100) + _arrAnswerOrNotification[_PACKET_DATA_LENGTH_LSB]).ToArray()));
+                                            // The event gets a new array holding only the payload.
+                                            HID_DataReceived(this, new HIDDataEventArgs((byte[])_arrAnswerOrNotification.Skip(_PACKET_DATA_START).Take((_arrAnswerOrNotification[_PACKET_DATA_LENGTH_MSB] * 0x100) + _arrAnswerOrNotification[_PACKET_DATA_LENGTH_LSB]).ToArray()));
                                         }
                                     }
                                     break;
@@ -633,10 +632,10 @@ namespace JalreNex.SmartCardAndMSR
                             }
                             break;
                         case _ACC_CLASS_FP_COLUMBO:
-                            switch (_arrAnswerOrNotification[1])
+                            switch (_arrAnswerOrNotification[_PACKET_COMMAND])
                             {
                                 case _CMD_FP_COLUMBO_SET_WAKEUP_LINE:
-                                    if (_arrAnswerOrNotification[2] == 0x00)
+                                    if (_arrAnswerOrNotification[_PACKET_ERROR_CODE] == 0x00)
                                     {
                                         _CommandStatus = Status.STATUS_SUCCESS;
                                     }
@@ -646,7 +645,7 @@ namespace JalreNex.SmartCardAndMSR
                                     }
                                     break;
                                 case _CMD_FP_COLUMBO_SET_READER_POWER:
-                                    if (_arrAnswerOrNotification[2] == 0x00)
+                                    if (_arrAnswerOrNotification[_PACKET_ERROR_CODE] == 0x00)
                                     {
                                         _CommandStatus = Status.STATUS_SUCCESS;
                                     }
@@ -692,7 +691,7 @@ namespace JalreNex.SmartCardAndMSR
         /// </summary>
         public Status CFMS_GetDeviceInfo()
         {
-            byte[] CommandPacketToSend = { 0x01, 0x11, 0x00, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_PIC, _CMD_CLASS_PIC_GetDeviceInfo, 0x00, 0x00 };
 
             _CFMS_DeviceInfo[0] = "?";
             _CFMS_DeviceInfo[1] = "?";
@@ -703,7 +702,7 @@ namespace JalreNex.SmartCardAndMSR
 
         public Status CFMS_GetHostBatteryLevel()
         {
-            byte[] CommandPacketToSend = { 0x01, 0x10, 0x00, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_PIC, _CMD_CLASS_PIC_GetVBat, 0x00, 0x00 };
             // Reset first so a failed read reports 0 instead of an old level.
             _CFMS_HostBatteryLevel = 0;
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
@@ -711,7 +710,7 @@ namespace JalreNex.SmartCardAndMSR
 
         public Status CFMS_DeepSleep()
         {
-            byte[] CommandPacketToSend = { 0x01, 0xF0, 0x00, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_PIC, _CMD_CLASS_PIC_GoToDeepSleep, 0x00, 0x00 };
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
         }
         /// <summary>
@@ -720,7 +719,7 @@ namespace JalreNex.SmartCardAndMSR
         /// </summary>
         public Status CFMS_WakeUp()
         {
-            byte[] CommandPacketToSend = { 0x00, 0x00, 0x00, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_PIC_WakeUp, _CMD_CLASS_PIC_WakeUp_WakeUp, 0x00, 0x00 };
 
             if (SendCommand(CommandPacketToSend, 100) != Status.STATUS_SUCCESS)
             {
@@ -752,7 +751,7 @@ namespace JalreNex.SmartCardAndMSR
         /// </summary>
         public Status SC_PowerOn(byte PowerOnMode)
         {
-            byte[] CommandPacketToSend = { 0x20, 0x01, 0x00, 0x01, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_SMART_CARD, _CMD_CLASS_SC_POWER_ON, 0x00, 0x01, 0x00 };
 
             CommandPacketToSend[4] = PowerOnMode;
             Array.Resize(ref _SC_ATR, 0);
@@ -763,7 +762,7 @@ namespace JalreNex.SmartCardAndMSR
 
         public Status SC_PowerOff()
         {
-            byte[] CommandPacketToSend = { 0x20, 0x02, 0x00, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_SMART_CARD, _CMD_CLASS_SC_POWER_OFF, 0x00, 0x00 };
 
             Array.Resize(ref _SC_ATR, 0);
             _SC_Error = 0;
@@ -782,8 +781,8 @@ namespace JalreNex.SmartCardAndMSR
             Array.Resize(ref _SC_APDUResponse, 0);
             _SC_Error = 0;
             APDUCommand.CopyTo(CommandPacketToSend, 4);
-            CommandPacketToSend[0] = 0x20;
-            CommandPacketToSend[1] = 0x03;
+            CommandPacketToSend[0] = _CMD_CLASS_SMART_CARD;
+            CommandPacketToSend[1] = _CMD_CLASS_SMART_CARD_SEND_APDU_COMMAND;
             CommandPacketToSend[2] = (byte)(APDUCommand.Length / 256);
             CommandPacketToSend[3] = (byte)(APDUCommand.Length & 0xFF);
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
@@ -791,7 +790,7 @@ namespace JalreNex.SmartCardAndMSR
 
         public Status SC_GetCardPresence()
         {
-            byte[] CommandPacketToSend = { 0x20, 0x07, 0x00, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_SMART_CARD, _CMD_CLASS_GET_SMART_CARD_PRESENCE, 0x00, 0x00 };
 
             // The status is preset here, while SendCommand also resets it before sending.
             _CommandStatus = Status.STATUS_SUCCESS;
@@ -805,26 +804,26 @@ namespace JalreNex.SmartCardAndMSR
         /// </summary>
         public Status HID_SetHIDReaderPower(byte HIDReaderPowerState)
         {
-            byte[] CommandPacketToSend = { 0x30, 0x10, 0x00, 0x01, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_HID, _CMD_HID_SET_READER_POWER, 0x00, 0x01, 0x00 };
             CommandPacketToSend[4] = HIDReaderPowerState;
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
         }
         public Status SC_SetSCReaderPower(byte SCReaderPowerState)
         {
-            byte[] CommandPacketToSend = { 0x20, 0x10, 0x00, 0x01, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_SMART_CARD, _CMD_SC_SET_READER_POWER, 0x00, 0x01, 0x00 };
             CommandPacketToSend[4] = SCReaderPowerState;
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
         }
         public Status MSR_SetMSRReaderPower(byte MSRReaderPowerState)
         {
-            byte[] CommandPacketToSend = { 0x10, 0x10, 0x00, 0x01, 0x00 };
+            byte[] CommandPacketToSend = { _CMD_CLASS_MSR, _CMD_MSR_SET_READER_POWER, 0x00, 0x01, 0x00 };
             CommandPacketToSend[4] = MSRReaderPowerState;
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
         }
 
         public Status FP_SetFPReaderPower(byte FPReaderPowerState)
         {
-            byte[] CommandPacketToSend = { 0x40, 0x10, 0x00, 0x01, 0x00 };
+            byte[] CommandPacketToSend = { _ACC_CLASS_FP_COLUMBO, _CMD_FP_COLUMBO_SET_READER_POWER, 0x00, 0x01, 0x00 };
             CommandPacketToSend[4] = FPReaderPowerState;
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
         }
@@ -878,8 +877,8 @@ namespace JalreNex.SmartCardAndMSR
             Array.Resize(ref _SC_ALPARResponse, 0);
             CommandPacketToSend[4] = ALPARCommand;
             ALPARData.CopyTo(CommandPacketToSend, 5);
-            CommandPacketToSend[0] = 0x20;
-            CommandPacketToSend[1] = 0x04;
+            CommandPacketToSend[0] = _CMD_CLASS_SMART_CARD;
+            CommandPacketToSend[1] = _CMD_CLASS_SMART_CARD_SEND_ALPAR_COMMAND;
             CommandPacketToSend[2] = (byte)((1 + (ALPARData.Length)) / 256);
             CommandPacketToSend[3] = (byte)((1 + (ALPARData.Length)) & 0xFF);
             return SendCommand(CommandPacketToSend, _TimeoutDelay);
@@ -934,12 +933,12 @@ namespace JalreNex.SmartCardAndMSR
 
                     // Clears the header area so stale class, command and length bytes from an
                     // earlier packet cannot be read as current.
-                    _arrAnswerOrNotification[0] = 0x00;
-                    _arrAnswerOrNotification[1] = 0x00;
-                    _arrAnswerOrNotification[2] = 0x00;
-                    _arrAnswerOrNotification[3] = 0x00;
-                    _arrAnswerOrNotification[4] = 0x00;
-                    _arrAnswerOrNotification[5] = 0x00;
+                    _arrAnswerOrNotification[_PACKET_CLASS] = 0x00;
+                    _arrAnswerOrNotification[_PACKET_COMMAND] = 0x00;
+                    _arrAnswerOrNotification[_PACKET_ERROR_CODE] = 0x00;
+                    _arrAnswerOrNotification[_PACKET_DATA_LENGTH_MSB] = 0x00;
+                    _arrAnswerOrNotification[_PACKET_DATA_LENGTH_LSB] = 0x00;
+                    _arrAnswerOrNotification[_PACKET_DATA_START] = 0x00;
 
                     int i = 0;
 
