@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Timers;
 using System.Linq;
 using System.Text;
 using System.IO.Ports;
@@ -372,7 +370,7 @@ namespace JalreNex.SmartCardAndMSR
                                         _CommandStatus = Status.STATUS_SUCCESS;
                                         // Two data bytes, MSB first. For example, 0x0F and 0xA0
                                         // give 4000.
-                                        _CFMS_HostBatteryLevel = ((int)(_arrAnswerOrNotification[_PACKET_DATA_START + 0]) * 0x0100) + _arrAnswerOrNotification[_PACKET_DATA_START + 1];
+                                        _CFMS_HostBatteryLevel = (_arrAnswerOrNotification[_PACKET_DATA_START + 0] * 0x0100) + _arrAnswerOrNotification[_PACKET_DATA_START + 1];
                                     }
                                     else
                                     {
@@ -600,7 +598,7 @@ namespace JalreNex.SmartCardAndMSR
                                         if (HID_DataReceived != null)
                                         {
                                             // The event gets a new array holding only the payload.
-                                            HID_DataReceived(this, new HIDDataEventArgs((byte[])_arrAnswerOrNotification.Skip(_PACKET_DATA_START).Take((_arrAnswerOrNotification[_PACKET_DATA_LENGTH_MSB] * 0x100) + _arrAnswerOrNotification[_PACKET_DATA_LENGTH_LSB]).ToArray()));
+                                            HID_DataReceived(this, new HIDDataEventArgs(_arrAnswerOrNotification.Skip(_PACKET_DATA_START).Take((_arrAnswerOrNotification[_PACKET_DATA_LENGTH_MSB] * 0x100) + _arrAnswerOrNotification[_PACKET_DATA_LENGTH_LSB]).ToArray()));
                                         }
                                     }
                                     break;
@@ -972,13 +970,13 @@ namespace JalreNex.SmartCardAndMSR
 
                     // The first tick comes after CommandTimeoutMs, then every 250 ms. The loop
                     // polls every 5 ms until an answer arrives or the first tick fires.
-                    var _timer = new System.Threading.Timer(OnTimeEvent, autoEvent, CommandTimeoutMs, 250);
+                    var _timer = new Timer(OnTimeEvent, autoEvent, CommandTimeoutMs, 250);
                     while ((_AnswerOrNotificationAvailable == 0) && (_intCommandTimeOut == 0))
                     {
                         Thread.Sleep(5);
                     }
 
-                    _timer.Change(-1, -1);
+                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
                     _timer.Dispose();
                     autoEvent.Dispose();
 
