@@ -681,7 +681,7 @@ namespace JalreNex.SmartCardAndMSR
         /// </summary>
         private void OnTimeEvent(Object source)
         {
-            _intCommandTimeOut = 1;
+            _CommandTimedOut = 1;
         }
         /// <summary>
         /// Slots are preset to "?" so a timeout or failed answer leaves placeholders instead of
@@ -890,13 +890,13 @@ namespace JalreNex.SmartCardAndMSR
         private Status SendCommand(byte[] CommandPacketToSend, int CommandTimeoutMs)
         {
             _CommandStatus = Status.STATUS_SUCCESS;
-            int DataLength = 0;
-            int CRC = 0;
+            int PacketLength = 0;
+            int Checksum = 0;
 
-            byte[] TmpCommandPacketToSend = new byte[CommandPacketToSend.Length + 2];
+            byte[] PacketWithChecksum = new byte[CommandPacketToSend.Length + 2];
 
-            CommandPacketToSend.CopyTo(TmpCommandPacketToSend, 0);
-            DataLength = TmpCommandPacketToSend.GetLength(0);
+            CommandPacketToSend.CopyTo(PacketWithChecksum, 0);
+            PacketLength = PacketWithChecksum.GetLength(0);
 
             if (_serialPort.IsOpen == false)
             {
@@ -918,14 +918,14 @@ namespace JalreNex.SmartCardAndMSR
 
                     // These must be set before anything is written, so the handler can match the
                     // answer as soon as it arrives.
-                    _arrSentCommandPacket[_PACKET_CLASS] = TmpCommandPacketToSend[_PACKET_CLASS];
-                    _arrSentCommandPacket[_PACKET_COMMAND] = TmpCommandPacketToSend[_PACKET_COMMAND];
+                    _arrSentCommandPacket[_PACKET_CLASS] = PacketWithChecksum[_PACKET_CLASS];
+                    _arrSentCommandPacket[_PACKET_COMMAND] = PacketWithChecksum[_PACKET_COMMAND];
 
                     // For the wake-up command, its first byte goes out alone and 5 ms pass before
                     // the whole packet, that first byte included, is written.
                     if ((_arrSentCommandPacket[_PACKET_CLASS] == _CMD_CLASS_PIC_WakeUp) && (_arrSentCommandPacket[_PACKET_COMMAND] == _CMD_CLASS_PIC_WakeUp_WakeUp))
                     {
-                        _serialPort.Write(TmpCommandPacketToSend, 0, 1);
+                        _serialPort.Write(PacketWithChecksum, 0, 1);
                         Thread.Sleep(5);
                     }
 
@@ -942,12 +942,12 @@ namespace JalreNex.SmartCardAndMSR
 
                     // The checksum is the plain sum of all bytes before it, stored MSB first. For
                     // example, {0x01,0x11,0x00,0x00} sums to 0x12 and gets 0x00 and 0x12.
-                    for (i = 0; i < (DataLength - 2); i++)
+                    for (i = 0; i < (PacketLength - 2); i++)
                     {
-                        CRC = CRC + TmpCommandPacketToSend[i];
+                        Checksum = Checksum + PacketWithChecksum[i];
                     }
-                    TmpCommandPacketToSend[i++] = (byte)(CRC / 256);
-                    TmpCommandPacketToSend[i] = (byte)(CRC & 0xFF);
+                    PacketWithChecksum[i++] = (byte)(Checksum / 256);
+                    PacketWithChecksum[i] = (byte)(Checksum & 0xFF);
 
                     // Leftover input is dropped and the parse state reset before the write, so the
                     // answer is assembled from its first byte.
@@ -961,28 +961,28 @@ namespace JalreNex.SmartCardAndMSR
                         _AnswerOrNotificationAvailable = 0;
                         _AnswerOrNotificationLength = 0;
                         _AnswerOrNotificationIndex = 0;
-                        _intCommandTimeOut = 0;
+                        _CommandTimedOut = 0;
                     }
 
-                    _serialPort.Write(TmpCommandPacketToSend, 0, DataLength);
+                    _serialPort.Write(PacketWithChecksum, 0, PacketLength);
 
                     AutoResetEvent autoEvent = new AutoResetEvent(false);
 
                     // The first tick comes after CommandTimeoutMs, then every 250 ms. The loop
                     // polls every 5 ms until an answer arrives or the first tick fires.
-                    var _timer = new Timer(OnTimeEvent, autoEvent, CommandTimeoutMs, 250);
-                    while ((_AnswerOrNotificationAvailable == 0) && (_intCommandTimeOut == 0))
+                    var TimeoutTimer = new Timer(OnTimeEvent, autoEvent, CommandTimeoutMs, 250);
+                    while ((_AnswerOrNotificationAvailable == 0) && (_CommandTimedOut == 0))
                     {
                         Thread.Sleep(5);
                     }
 
-                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
-                    _timer.Dispose();
+                    TimeoutTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    TimeoutTimer.Dispose();
                     autoEvent.Dispose();
 
                     // On timeout, late bytes are drained so they are not parsed as the start of
                     // the next answer.
-                    if (_intCommandTimeOut == 1)
+                    if (_CommandTimedOut == 1)
                     {
                         lock (_serialPort)
                         while (_serialPort.BytesToRead > 0)
@@ -1001,7 +1001,7 @@ namespace JalreNex.SmartCardAndMSR
             return _CommandStatus;
         }
 
-        #region Methods
+        #region Event arguments
         public class MSRDataEventArgs : EventArgs
         {
             public MSRDataEventArgs(String MSR_DataString)
@@ -1038,7 +1038,7 @@ namespace JalreNex.SmartCardAndMSR
             STATUS_UNKNOW_ERROR = 9,
         };
 
-        private int _intCommandTimeOut = 0;
+        private int _CommandTimedOut = 0;
         private byte _Command_In_Progress = 0x00;
         int _AnswerOrNotificationIndex = 0;
         int _AnswerOrNotificationLength = 0;
