@@ -13,9 +13,9 @@ using Status = JalreNex.SmartCardAndMSR.SmartCardAndMSR.Status;
 namespace JalreNex.SmartCardAndMSR.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/JOBS.md, each against its own stand-in accessory.
+    /// Runs the library through its serial port, each test against its own stand-in accessory.
     /// </summary>
-    public class JobTests
+    public class SmartCardAndMSRTests
     {
         private static SmartCardAndMSR Connect(AccessoryStandIn StandIn)
         {
@@ -25,7 +25,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J1_ConnectAndDisconnect()
+        public void ConnectAndDisconnect()
         {
             SmartCardAndMSR Accessory = Connect(new AccessoryStandIn());
             Assert.Equal(Status.STATUS_SUCCESS, Accessory.CFMS_Disconnect());
@@ -37,7 +37,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J2_DeviceInfoWithMissingField()
+        public void DeviceInfoWithMissingField()
         {
             SmartCardAndMSR Accessory = Connect(new AccessoryStandIn("2.5;MODEL-X"));
             Assert.Equal(Status.STATUS_SUCCESS, Accessory.CFMS_GetDeviceInfo());
@@ -51,7 +51,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J3_HostBatteryLevel()
+        public void HostBatteryLevel()
         {
             SmartCardAndMSR Accessory = Connect(new AccessoryStandIn(BatteryLevel: 0x1234));
             Assert.Equal(Status.STATUS_SUCCESS, Accessory.CFMS_GetHostBatteryLevel());
@@ -65,7 +65,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J4_DeepSleepTimesOutUntilWakeUp()
+        public void DeepSleepTimesOutUntilWakeUp()
         {
             SmartCardAndMSR Accessory = Connect(new AccessoryStandIn());
             Accessory.CFMS_CommandTimeoutDelay = 100;
@@ -82,7 +82,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J5_SmartCardSession()
+        public void SmartCardSession()
         {
             AccessoryStandIn StandIn = new AccessoryStandIn();
             SmartCardAndMSR Accessory = Connect(StandIn);
@@ -107,7 +107,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J6_ALPARCommand()
+        public void ALPARCommand()
         {
             SmartCardAndMSR Accessory = Connect(new AccessoryStandIn());
             Assert.Equal(Status.STATUS_SUCCESS, Accessory.SC_SendALPARCommand(0x50, new byte[] { 0x01, 0x02 }));
@@ -116,7 +116,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J7_ReaderPowerAndLines()
+        public void ReaderPowerAndLines()
         {
             SmartCardAndMSR Accessory = Connect(new AccessoryStandIn());
             Func<byte, Status>[] Setters =
@@ -134,7 +134,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J8_HIDCommand()
+        public void HIDCommand()
         {
             SmartCardAndMSR Accessory = Connect(new AccessoryStandIn());
             Assert.Equal(Status.STATUS_SUCCESS, Accessory.HID_SendCommand(new byte[] { 0x01, 0x02, 0x03 }));
@@ -146,7 +146,7 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J9_HIDDataNotification()
+        public void HIDDataNotification()
         {
             AccessoryStandIn StandIn = new AccessoryStandIn();
             SmartCardAndMSR Accessory = Connect(StandIn);
@@ -170,14 +170,14 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
-        public void J10_SwipeRawStripeBits()
+        public void SwipeRawStripeBits()
         {
             string Card = "%B4111111111111111^DOE/JANE^2812101?;4111111111111111=2812101?";
             Assert.Equal(Card, SwipeAndWait((StandIn, Accessory) => StandIn.Swipe(Card)));
         }
 
         [Fact]
-        public void J11_SwipeText()
+        public void SwipeText()
         {
             Assert.Equal("%B5500^ROE/RICHARD^2901?", SwipeAndWait((StandIn, Accessory) => StandIn.SwipeText("%B5500^ROE/RICHARD^2901?")));
 
