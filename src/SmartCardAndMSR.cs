@@ -181,6 +181,7 @@ namespace JalreNex.SmartCardAndMSR
             {
                 if (_serialPort.IsOpen == true)
                 {
+                    lock (_serialPort)
                     _serialPort.Close();
                 }
                 _serialPort.BaudRate = 115200;
@@ -227,6 +228,7 @@ namespace JalreNex.SmartCardAndMSR
         {
             if (_serialPort.IsOpen)
             {
+                lock (_serialPort)
                 _serialPort.Close();
             }
 
@@ -249,9 +251,10 @@ namespace JalreNex.SmartCardAndMSR
         private void _serialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             // Held while bytes are read and parsed, so that SendCommand never drains the port or
-            // resets the parse state at the same time.
+            // resets the parse state, and the port is never closed, at the same time. Reading stops
+            // once the port is closed, also by a caller's event handler on this thread.
             lock (_serialPort)
-            while (_serialPort.BytesToRead > 0)
+            while (_serialPort.IsOpen && _serialPort.BytesToRead > 0)
             {
 
                 // A fresh packet starts with 7 bytes expected: the 5 header bytes plus 2 trailing

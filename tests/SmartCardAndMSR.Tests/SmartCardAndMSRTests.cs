@@ -170,6 +170,20 @@ namespace JalreNex.SmartCardAndMSR.Tests
         }
 
         [Fact]
+        public void DisconnectFromNotificationHandler()
+        {
+            // The port closes while the receive loop that raised the event is still running.
+            AccessoryStandIn StandIn = new AccessoryStandIn();
+            SmartCardAndMSR Accessory = Connect(StandIn);
+            ManualResetEventSlim Received = new ManualResetEventSlim();
+            Accessory.HID_DataReceived += (Sender, Data) => { Accessory.CFMS_Disconnect(); Received.Set(); };
+
+            StandIn.SendHIDData(new byte[] { 0x01 });
+            Assert.True(Received.Wait(5000));
+            Assert.Equal(Status.STATUS_COM_NOT_OPEN_ERROR, Accessory.HID_SendCommand(new byte[] { 0x01 }));
+        }
+
+        [Fact]
         public void SwipeRawStripeBits()
         {
             string Card = "%B4111111111111111^DOE/JANE^2812101?;4111111111111111=2812101?";
